@@ -1,0 +1,9 @@
+using System;
+
+namespace Alvelio.SecureDNS.DNSService
+{
+	public class BloomFilterMonitorNotStartedException : Exception
+	{
+
+	}
+}

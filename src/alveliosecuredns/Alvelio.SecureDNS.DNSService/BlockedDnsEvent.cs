@@ -1,0 +1,3 @@
+namespace Alvelio.SecureDNS.DNSService {
+	public delegate void BlockedDnsEvent(object sender, BlockedDnsEventArgs blockedDnsEventArgs);
+}
