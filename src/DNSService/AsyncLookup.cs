@@ -52,7 +52,7 @@ namespace Alvelio.SecureDNS.DNSService
 					throw _task.Exception;
 				}
 
-				var resString = _task.Result != null ? _task.Result.DnsRecord2String() : "NULL";
+				var resString = _task.Result != null ? BloomFilterQueryProcessor.DnsRecord2String(_task.Result) : "NULL";
 				CommonAlvelioData.Registry.DnsVerboseDebugKey.AssumeSet(() => _logger.DebugFormat("async got answer '{0}' in '{1}'.", resString, _stopWatch.Elapsed));
 
 				return _task.Result;

@@ -17,6 +17,11 @@ namespace Alvelio.SecureDNS.DNSService
 
 		private string hash = null;
 
+		public BloomFilterMonitor()
+			: base(CommonAlvelioData.SecDNS.BloomFilterCheckInterval)
+		{
+		}
+
 		protected override IBloomFilter<string> TimerElapsed(IBloomFilter<string> current)
 		{
 			var stopWatch = Stopwatch.StartNew();

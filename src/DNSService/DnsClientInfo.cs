@@ -19,6 +19,18 @@ namespace Alvelio.SecureDNS.DNSService
 		private TimeSpan _secdnsTimeout;
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
+		public DnsClientInfo(List<IPAddress> dnsServers, string suffix)
+			: this(dnsServers, suffix, CommonAlvelioData.SecDNS.DnsQueryTimeout, CommonAlvelioData.SecDNS.SecDnsQueryTimeout)
+		{
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public DnsClientInfo(DnsClientInfoBase dnsClientInfo)
+			: this(dnsClientInfo.DNSServers, dnsClientInfo.Suffix)
+		{
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
 		public DnsClientInfo(List<IPAddress> dnsServers, string suffix, TimeSpan queryTimeout, TimeSpan secdnsTimeout)
 			: base(dnsServers, suffix)
 		{

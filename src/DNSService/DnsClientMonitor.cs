@@ -24,6 +24,13 @@ namespace Alvelio.SecureDNS.DNSService
 		private String _lastDebugString;
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
+		public DnsClientMonitor(SecdnsRegistryStorage secdnsRegistry = null)
+			: base(CommonAlvelioData.SecDNS.DnsClientCheckInterval)
+		{
+			_secdnsRegistry = secdnsRegistry ?? new SecdnsRegistryStorage();
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
 		protected override IDnsClientInfo TimerElapsed(IDnsClientInfo current)
 		{
 			DateTime lastUpdated;
