@@ -181,14 +181,14 @@ namespace Alvelio.SecureDNS.DNSService
 
         DnsMessage CNameRecursion(DnsMessage queryMega, DnsQuestion question, DnsMessage answer, List<CNameRecord> cnames, OurDnsClient secdnsclient)
         {
-            var newAnswers = cnames.Select(cname => CheckBloom(_filter.CurrentValue(CommonAlvelioData.SecDNS.LocalDNSTimeout), secdnsclient, new DnsQuestion(cname.CanonicalName, cname.RecordType, cname.RecordClass))).ToList();
-            if (newAnswers.Any(a => a != null))
+            var newAnswers = cnames.Select(cname => CheckBloom(_filter.CurrentValue(CommonAlvelioData.SecDNS.LocalDNSTimeout), secdnsclient, new DnsQuestion(cname.CanonicalName, question.RecordType, cname.RecordClass))).ToList();
+            if (newAnswers.Any(a => a != null && IsBlockMessage(a)))
             {
                 DebugFlagsCtrl.AssumeSet(CommonAlvelioData.Registry.DnsVerboseDebugKey, () =>
                 {
                     log.InfoFormat("Cname answers: {0}", string.Join("\n", newAnswers.Where(a => a != null).Select(DnsRecord2String)));
                 });
-                var blockedlink = newAnswers.First(a => a != null);
+                var blockedlink = newAnswers.First(a => a != null && IsBlockMessage(a));
                 OnBlockedDns(question.Name);
                 return MergeMessages(queryMega, blockedlink);
             }

@@ -61,6 +61,7 @@ namespace Alvelio.SecureDNS.DNSService
 			catch (FileNotFoundException ex)
 			{
 				_logger.InfoFormat("Could not find: {0}. Retrying in {1}.", ex.FileName, CommonAlvelioData.SecDNS.BloomFilterRetryInterval);
+				hash = null;
 
 				if (Timer != null)
 					Timer.Change(CommonAlvelioData.SecDNS.BloomFilterRetryInterval, CommonAlvelioData.SecDNS.BloomFilterCheckInterval);

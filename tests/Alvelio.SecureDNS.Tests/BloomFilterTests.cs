@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using Alvelio.SecureDNS.DNSService;
 using Csis.Utilities;
 using Xunit;
@@ -37,6 +38,30 @@ namespace Alvelio.SecureDNS.Tests
 
 			File.Delete(CommonAlvelioData.BloomFilterPath);
 			Assert.True(LoadedFilter().Test("good.example"));
+		}
+
+		[Fact]
+		public void FilterRestoredAfterBeingMissingIsLoadedAgain()
+		{
+			var signed = Support.WriteSignedFilter("evil.example");
+			var monitor = new BloomFilterMonitor();
+			var changed = new SemaphoreSlim(0);
+			monitor.ValueChanged += (sender, args) => changed.Release();
+			foreach (var present in new[] { true, false, true })
+			{
+				if (present)
+				{
+					File.WriteAllBytes(CommonAlvelioData.BloomFilterPath, signed);
+				}
+				else
+				{
+					File.Delete(CommonAlvelioData.BloomFilterPath);
+				}
+				monitor.Start();
+				Assert.True(changed.Wait(5000));
+				monitor.Stop();
+			}
+			Assert.False(monitor.CurrentValue().Test("good.example"));
 		}
 	}
 }

@@ -20,21 +20,26 @@ namespace Alvelio.SecureDNS.Tests
 			Support.DeleteRegistry("SecDNS");
 		}
 
-		// The machine's DNS server and the SecDNS lookup: <domain><DomainSuffix> is blocked or NXDOMAIN.
+		// The machine's DNS server and the SecDNS lookup: <domain><DomainSuffix> has a block A and TXT record, or is NXDOMAIN.
 		static DnsMessageBase UpstreamAnswer(DnsMessageBase message, IPAddress client, System.Net.Sockets.ProtocolType protocol)
 		{
 			var query = (DnsMessage)message;
 			var name = query.Questions[0].Name;
+			var type = query.Questions[0].RecordType;
 			query.IsQuery = false;
 			if (name.EndsWith(CommonAlvelioData.SecDNS.DomainSuffix))
 			{
-				if (SecdnsBlocked.Contains(name.Replace(CommonAlvelioData.SecDNS.DomainSuffix, "")))
-				{
-					query.AnswerRecords.Add(new TxtRecord(name, 60, "alvelio-secdns-blocked"));
-				}
-				else
+				if (!SecdnsBlocked.Contains(name.Replace(CommonAlvelioData.SecDNS.DomainSuffix, "")))
 				{
 					query.ReturnCode = ReturnCode.NameError;
+				}
+				else if (type == RecordType.A)
+				{
+					query.AnswerRecords.Add(new ARecord(name, 60, CommonAlvelioData.SecDNS.BlockedIp));
+				}
+				else if (type == RecordType.Txt)
+				{
+					query.AnswerRecords.Add(new TxtRecord(name, 60, "alvelio-secdns-blocked"));
 				}
 			}
 			else if (name == "www.cname.example")
@@ -49,19 +54,20 @@ namespace Alvelio.SecureDNS.Tests
 			return query;
 		}
 
-		static DnsMessage Ask(string name)
+		static DnsMessage Ask(string name, RecordType type = RecordType.A)
 		{
-			return new DnsClient(CommonAlvelioData.SecDNS.BindAddress, 5000).Resolve(name, RecordType.A, RecordClass.INet);
+			return new DnsClient(CommonAlvelioData.SecDNS.BindAddress, 5000).Resolve(name, type, RecordClass.INet);
 		}
 
-		static void AssertSiteAnswer(string name)
+		static void AssertSiteAnswer(string name, RecordType type = RecordType.A)
 		{
-			Assert.Equal(Site, Assert.IsType<ARecord>(Ask(name).AnswerRecords.Last()).Address);
+			Assert.Equal(Site, Assert.IsType<ARecord>(Ask(name, type).AnswerRecords.Last()).Address);
 		}
 
-		static void AssertBlockAnswer(string name)
+		static void AssertBlockAnswer(string name, RecordType type = RecordType.A)
 		{
-			var block = Assert.IsType<TxtRecord>(Assert.Single(Ask(name).AnswerRecords));
+			var block = Assert.Single(Ask(name, type).AnswerRecords);
+			Assert.Equal(type, block.RecordType);
 			Assert.Equal("evil.example", block.Name);
 		}
 
@@ -92,10 +98,12 @@ namespace Alvelio.SecureDNS.Tests
 
 				AssertSiteAnswer("www.good.example");
 				AssertBlockAnswer("www.evil.example");
+				AssertBlockAnswer("www.evil.example", RecordType.Txt);
 				AssertSiteAnswer("www.falsepositive.example");
 				AssertBlockAnswer("www.cname.example");
+				AssertSiteAnswer("www.cname.example", RecordType.Aaaa);
 				AssertSiteAnswer("host.corp.example");
-				Assert.Equal(new[] { "www.evil.example", "www.cname.example" }, blocked);
+				Assert.Equal(new[] { "www.evil.example", "www.evil.example", "www.cname.example" }, blocked);
 			}
 			finally
 			{
