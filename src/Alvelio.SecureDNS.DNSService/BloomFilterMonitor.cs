@@ -38,15 +38,15 @@ namespace Alvelio.SecureDNS.DNSService
 						retVal.Append(b.ToString("x2").ToUpper());
 					}
 
-					var tmp = retVal.ToString();
+					var fileHash = retVal.ToString();
 					fs.Position = 0;
 
-					if (tmp == hash)
+					if (fileHash == hash)
 						return current;
 
 					if (string.IsNullOrWhiteSpace(hash))
 					{
-						_logger.DebugFormat("hash set to={0}", tmp);
+						_logger.DebugFormat("hash set to={0}", fileHash);
 					}
 					else
 					{
@@ -54,7 +54,7 @@ namespace Alvelio.SecureDNS.DNSService
 					}
 					var arr = new BinaryReader(fs).ReadBytes((int)fs.Length);
 					var ibf = StringBloomFilter.CreateFilterFromByteArray(KeyCzarVerifier.Instance.Verify(arr));
-					hash = tmp;
+					hash = fileHash;
 					return ibf;
 				}
 			}

@@ -42,9 +42,9 @@ namespace Alvelio.SecureDNS.DNSService
                 }
                 if (message is DnsMessage)
                 {
-                    foreach (DnsQuestion DnsQuestion in ((DnsMessage)message).Questions)
+                    foreach (DnsQuestion question in ((DnsMessage)message).Questions)
                     {
-                        log.DebugFormat("Got query for {0} - {1} - {2}", DnsQuestion.Name, DnsQuestion.RecordClass, DnsQuestion.RecordType);
+                        log.DebugFormat("Got query for {0} - {1} - {2}", question.Name, question.RecordClass, question.RecordType);
                     }
                 }
             });
@@ -59,24 +59,24 @@ namespace Alvelio.SecureDNS.DNSService
                 }
                 var clientConfig = _clientMonitor.CurrentValue(CommonAlvelioData.SecDNS.LocalDNSTimeout);
                 var ourDnsClient = clientConfig.DnsClient;
-                var queryMega = message as DnsMessage;
-                if (queryMega != null && queryMega.Questions.Count == 1)
+                var queryMessage = message as DnsMessage;
+                if (queryMessage != null && queryMessage.Questions.Count == 1)
                 {
                     var sw = Stopwatch.StartNew();
-                    var question = queryMega.Questions[0];
-                    var sw2 = Stopwatch.StartNew();
+                    var question = queryMessage.Questions[0];
+                    var startLookupStopWatch = Stopwatch.StartNew();
                     var clientlookup = new AsyncLookup(question, ourDnsClient, ClientLookupFactory);
-                    sw2.Stop();
+                    startLookupStopWatch.Stop();
                     DebugFlagsCtrl.AssumeSet(CommonAlvelioData.Registry.TimingDebugKey, () =>
                     {
-                        if (sw2.Elapsed.TotalMilliseconds > 500)
+                        if (startLookupStopWatch.Elapsed.TotalMilliseconds > 500)
                         {
-                            log.DebugFormat("Start lookup took {0}", sw2.Elapsed);
+                            log.DebugFormat("Start lookup took {0}", startLookupStopWatch.Elapsed);
                         }
                     });
                     DnsMessage answer = null;
                     if (!question.Name.EndsWith(domainsuffix) && 
-                        !StringExtension_EndsWith(question.Name,clientConfig.Suffix))
+                        !EndsWith(question.Name,clientConfig.Suffix))
                     {
                         var secDnsClient = clientConfig.SecDnsClient;
                         answer = CheckBloom(_filter.CurrentValue(CommonAlvelioData.SecDNS.LocalDNSTimeout), secDnsClient, question);
@@ -84,7 +84,7 @@ namespace Alvelio.SecureDNS.DNSService
                         {
                             sw.Stop();
                             DebugFlagsCtrl.AssumeSet(CommonAlvelioData.Registry.DnsVerboseDebugKey, () => log.DebugFormat("Bloom: {0} - {1}", DnsRecord2String(answer), sw.Elapsed));
-                            return ProcessBlockMessage(answer, queryMega, question);
+                            return ProcessBlockMessage(answer, queryMessage, question);
                         }
                         else if (answer != null && !IsBlockMessage(answer))
                         {
@@ -107,13 +107,13 @@ namespace Alvelio.SecureDNS.DNSService
                         {
                             var secdnsclient = clientConfig.SecDnsClient;
 
-                            var returnvalue = CNameRecursion(queryMega, question, answer, cnames, secdnsclient);
+                            var returnvalue = CNameRecursion(queryMessage, question, answer, cnames, secdnsclient);
                             DebugFlagsCtrl.AssumeSet(CommonAlvelioData.Registry.DnsVerboseDebugKey, () => log.DebugFormat("CNames {0}",DnsRecord2String(returnvalue)));
                             return returnvalue;
                         }
                         else
                         {
-                            return MergeMessages(queryMega, answer);
+                            return MergeMessages(queryMessage, answer);
                         }
                     }
                     else
@@ -121,7 +121,7 @@ namespace Alvelio.SecureDNS.DNSService
                         DebugFlagsCtrl.AssumeSet(CommonAlvelioData.Registry.DnsVerboseDebugKey, () => log.WarnFormat("NullAnswer for {0}", question.Name));
                     }
                 }
-                if (queryMega == null)
+                if (queryMessage == null)
                 {
                     log.Error("Got a null queryMega.. This is bad!");
                 }
@@ -130,7 +130,7 @@ namespace Alvelio.SecureDNS.DNSService
                     DebugFlagsCtrl.AssumeSet(CommonAlvelioData.Registry.DnsVerboseDebugKey, () =>
                     {
                         log.Error("8<======Got a bad query===========");
-                        foreach (DnsQuestion question in queryMega.Questions)
+                        foreach (DnsQuestion question in queryMessage.Questions)
                         {
                             log.Error(question.Name);
                         }
@@ -155,31 +155,31 @@ namespace Alvelio.SecureDNS.DNSService
         private static bool IsBlockMessage(DnsMessage a)
         {
             var txtrecords = a.AnswerRecords.OfType<TxtRecord>();
-            var containsBlockText = txtrecords.Any(a1 => CommonAlvelioData.SecDNS.VerifyTxtRecordRegex.IsMatch(a1.TextData));
-            var blocked = a.AnswerRecords.OfType<ARecord>().Any(a2 => a2.Address.Equals(CommonAlvelioData.SecDNS.BlockedIp));
+            var containsBlockText = txtrecords.Any(record => CommonAlvelioData.SecDNS.VerifyTxtRecordRegex.IsMatch(record.TextData));
+            var blocked = a.AnswerRecords.OfType<ARecord>().Any(record => record.Address.Equals(CommonAlvelioData.SecDNS.BlockedIp));
             return containsBlockText || blocked;
         }
 
-        private DnsMessageBase ProcessBlockMessage(DnsMessage answer, DnsMessage queryMega, DnsQuestion question)
+        private DnsMessageBase ProcessBlockMessage(DnsMessage answer, DnsMessage queryMessage, DnsQuestion question)
         {
             OnBlockedDns(question.Name);
-            return MergeMessages(queryMega, answer);
+            return MergeMessages(queryMessage, answer);
         }
 
-        private DnsMessage ReplaceWithCNames(List<CNameRecord> cnames, DnsMessage queryMega, DnsMessage answer)
+        private DnsMessage ReplaceWithCNames(List<CNameRecord> cnames, DnsMessage queryMessage, DnsMessage answer)
         {
             DebugFlagsCtrl.AssumeSet(CommonAlvelioData.Registry.DnsVerboseDebugKey, () =>
             {
                 log.InfoFormat("Dropping non-CNAME records: {0}", string.Join("\n", answer.AnswerRecords.Where(a => !cnames.Contains<DnsRecordBase>(a)).ToList()));
             });
-            queryMega.IsRecursionAllowed = false;
-            queryMega.IsRecursionDesired = false;
-            queryMega.IsAuthoritiveAnswer = false;
+            queryMessage.IsRecursionAllowed = false;
+            queryMessage.IsRecursionDesired = false;
+            queryMessage.IsAuthoritiveAnswer = false;
             answer.AnswerRecords = new List<DnsRecordBase>(cnames);
-            return MergeMessages(queryMega, answer);
+            return MergeMessages(queryMessage, answer);
         }
 
-        DnsMessage CNameRecursion(DnsMessage queryMega, DnsQuestion question, DnsMessage answer, List<CNameRecord> cnames, OurDnsClient secdnsclient)
+        DnsMessage CNameRecursion(DnsMessage queryMessage, DnsQuestion question, DnsMessage answer, List<CNameRecord> cnames, OurDnsClient secdnsclient)
         {
             var newAnswers = cnames.Select(cname => CheckBloom(_filter.CurrentValue(CommonAlvelioData.SecDNS.LocalDNSTimeout), secdnsclient, new DnsQuestion(cname.CanonicalName, question.RecordType, cname.RecordClass))).ToList();
             if (newAnswers.Any(a => a != null && IsBlockMessage(a)))
@@ -190,31 +190,31 @@ namespace Alvelio.SecureDNS.DNSService
                 });
                 var blockedlink = newAnswers.First(a => a != null && IsBlockMessage(a));
                 OnBlockedDns(question.Name);
-                return MergeMessages(queryMega, blockedlink);
+                return MergeMessages(queryMessage, blockedlink);
             }
-            return MergeMessages(queryMega, answer);
+            return MergeMessages(queryMessage, answer);
         }
 
-        private DnsMessage MergeMessages(DnsMessage queryMega, DnsMessage answer)
+        private DnsMessage MergeMessages(DnsMessage queryMessage, DnsMessage answer)
         {
             if (answer != null)
             {
                 foreach (var answerRecord in answer.AnswerRecords)
                 {
-                    queryMega.AnswerRecords.Add(answerRecord);
+                    queryMessage.AnswerRecords.Add(answerRecord);
                 }
-                queryMega.AdditionalRecords.Clear();
-                queryMega.AuthorityRecords.Clear();
-                queryMega.ReturnCode = answer.ReturnCode;
+                queryMessage.AdditionalRecords.Clear();
+                queryMessage.AuthorityRecords.Clear();
+                queryMessage.ReturnCode = answer.ReturnCode;
             }
             else
             {
-                queryMega.ReturnCode = ReturnCode.ServerFailure;
+                queryMessage.ReturnCode = ReturnCode.ServerFailure;
             }
-            return queryMega;
+            return queryMessage;
         }
 
-        static bool StringExtension_EndsWith(string str, string value)
+        static bool EndsWith(string str, string value)
         {
             if (string.IsNullOrEmpty(value))
                 return false;
@@ -265,9 +265,9 @@ namespace Alvelio.SecureDNS.DNSService
             }
             var returnvalue = "Questions: "+string.Join(", ",msg.Questions.Select(a => string.Format("{0}:{1}:{2}",a.Name,a.RecordClass,a.RecordType)));
             returnvalue += "; ReturnCode: " + msg.ReturnCode;
-            returnvalue += "; AnswerRecords(" + string.Join("; ", msg.AnswerRecords.Select(Temp)) + ")";
+            returnvalue += "; AnswerRecords(" + string.Join("; ", msg.AnswerRecords.Select(Record2String)) + ")";
             returnvalue += "; AdditionalRecords(";
-            returnvalue += string.Join(";", msg.AdditionalRecords.Select(Temp));
+            returnvalue += string.Join(";", msg.AdditionalRecords.Select(Record2String));
             returnvalue += ")";
             returnvalue += "; Message info: ";
             returnvalue += msg.IsQuery ? "QUERY;" : "";
@@ -279,57 +279,57 @@ namespace Alvelio.SecureDNS.DNSService
             return returnvalue;
         }
 
-        private static string Temp(DnsRecordBase a)
+        private static string Record2String(DnsRecordBase a)
         {
-            var sb2 = a.Name + ":" + a.TimeToLive + ":" + a.RecordClass + ":" + a.RecordType + ":";
+            var returnvalue = a.Name + ":" + a.TimeToLive + ":" + a.RecordClass + ":" + a.RecordType + ":";
             if (a is ARecord)
             {
-                sb2 += ((ARecord)a).Address;
+                returnvalue += ((ARecord)a).Address;
             }
             else if (a is AaaaRecord)
             {
-                sb2 += ((AaaaRecord)a).Address;
+                returnvalue += ((AaaaRecord)a).Address;
             }
             else if (a is CNameRecord)
             {
-                sb2 += (((CNameRecord)a).CanonicalName);
+                returnvalue += (((CNameRecord)a).CanonicalName);
             }
             else if (a is TxtRecord)
             {
-                sb2 += (((TxtRecord)a).TextData);
+                returnvalue += (((TxtRecord)a).TextData);
             }
             else if (a is MxRecord)
             {
-                sb2 += (((MxRecord)a).ExchangeDomainName);
+                returnvalue += (((MxRecord)a).ExchangeDomainName);
             }
             else if (a is NsRecord)
             {
-                sb2 += (((NsRecord)a).NameServer);
+                returnvalue += (((NsRecord)a).NameServer);
             }
             else if (a is PtrRecord)
             {
-                sb2 += (((PtrRecord)a).PointerDomainName);
+                returnvalue += (((PtrRecord)a).PointerDomainName);
             }
             else if (a is SoaRecord)
             {
                 var record = (SoaRecord)a;
-                sb2 += (record.MasterName + ":" + record.ResponsibleName + ":" + record.SerialNumber);
+                returnvalue += (record.MasterName + ":" + record.ResponsibleName + ":" + record.SerialNumber);
             }
             else if (a is AfsdbRecord)
             {
                 var record = (AfsdbRecord)a;
-                sb2 += (record.Hostname + ":" + record.SubType);
+                returnvalue += (record.Hostname + ":" + record.SubType);
             }
             else if (a is OptRecord)
             {
                 var record = (OptRecord)a;
-                sb2 += (record.Options);
+                returnvalue += (record.Options);
             }
             else
             {
-                sb2 += ("Unhandled Record");
+                returnvalue += ("Unhandled Record");
             }
-            return sb2;
+            return returnvalue;
         }
 
         private void OnBlockedDns(string host)

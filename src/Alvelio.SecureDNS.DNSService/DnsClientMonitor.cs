@@ -108,10 +108,10 @@ namespace Alvelio.SecureDNS.DNSService
 				List<IPAddress> dhcpServers = null;
 				if (registeredServers == null)
 				{
-					var foo = _secdnsRegistry.DhcpNameservers(a.Id);
-					if (foo != null)
+					var dhcpNameservers = _secdnsRegistry.DhcpNameservers(a.Id);
+					if (dhcpNameservers != null)
 					{
-						dhcpServers = foo.ToList();
+						dhcpServers = dhcpNameservers.ToList();
 					}
 				}
 				var ret = registeredServers ?? dhcpServers ?? new List<IPAddress>();
