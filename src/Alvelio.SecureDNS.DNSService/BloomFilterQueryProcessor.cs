@@ -53,7 +53,7 @@ namespace Alvelio.SecureDNS.DNSService
                 message.IsQuery = false;
                 if (!_clientMonitor.HasValue() || !_filter.HasValue())
                 {
-                    log.DebugFormat("Alvelio.Dns not running yet: " + _clientMonitor.HasValue() + " || " + _filter.HasValue(), new object[0]);
+                    log.DebugFormat("Alvelio.Dns not running yet: " + _clientMonitor.HasValue() + " || " + _filter.HasValue());
                     message.ReturnCode = ReturnCode.ServerFailure;
                     return message;
                 }
@@ -223,7 +223,7 @@ namespace Alvelio.SecureDNS.DNSService
 
         static void mustHandleTask(Task<DnsMessage> secdnsTask)
         {
-            secdnsTask.WithExceptionHandling(Csis.Utilities.Extensions.DefaultExceptionLogger(log),
+            secdnsTask.WithExceptionHandling(log.DefaultExceptionLogger(),
                 _ => log.DebugFormat("SecDNSTask status: {0}", _));
         }
 
@@ -292,42 +292,42 @@ namespace Alvelio.SecureDNS.DNSService
             }
             else if (a is CNameRecord)
             {
-                returnvalue += (((CNameRecord)a).CanonicalName);
+                returnvalue += ((CNameRecord)a).CanonicalName;
             }
             else if (a is TxtRecord)
             {
-                returnvalue += (((TxtRecord)a).TextData);
+                returnvalue += ((TxtRecord)a).TextData;
             }
             else if (a is MxRecord)
             {
-                returnvalue += (((MxRecord)a).ExchangeDomainName);
+                returnvalue += ((MxRecord)a).ExchangeDomainName;
             }
             else if (a is NsRecord)
             {
-                returnvalue += (((NsRecord)a).NameServer);
+                returnvalue += ((NsRecord)a).NameServer;
             }
             else if (a is PtrRecord)
             {
-                returnvalue += (((PtrRecord)a).PointerDomainName);
+                returnvalue += ((PtrRecord)a).PointerDomainName;
             }
             else if (a is SoaRecord)
             {
                 var record = (SoaRecord)a;
-                returnvalue += (record.MasterName + ":" + record.ResponsibleName + ":" + record.SerialNumber);
+                returnvalue += record.MasterName + ":" + record.ResponsibleName + ":" + record.SerialNumber;
             }
             else if (a is AfsdbRecord)
             {
                 var record = (AfsdbRecord)a;
-                returnvalue += (record.Hostname + ":" + record.SubType);
+                returnvalue += record.Hostname + ":" + record.SubType;
             }
             else if (a is OptRecord)
             {
                 var record = (OptRecord)a;
-                returnvalue += (record.Options);
+                returnvalue += record.Options;
             }
             else
             {
-                returnvalue += ("Unhandled Record");
+                returnvalue += "Unhandled Record";
             }
             return returnvalue;
         }
@@ -343,11 +343,7 @@ namespace Alvelio.SecureDNS.DNSService
 
         public virtual Task<DnsMessage> ClientLookupFactory(OurDnsClient client, string name, RecordType type, RecordClass rClass)
         {
-            return Task.Factory.StartNew(() =>
-            {
-                var resolveResult = client.Resolve(name, type, rClass);
-                return resolveResult;
-            });
+            return Task.Factory.StartNew(() => client.Resolve(name, type, rClass));
         }
 
         public static DnsMessage CheckBloom(IBloomFilter<string> filter, IDnsClient client,

@@ -13,9 +13,7 @@ namespace Alvelio.SecureDNS.DNSService {
             Log4NetSetup.Setup("Alvelio.SecureDNS.DNSService.log4net.config", false);
             MemoryCleaner.MinimizeFootprint();
             Csis.Utilities.Configuration.DebugFlags.DebugFlagsCtrl.UseRegistryDebugFlags();
-            var currentDomain = AppDomain.CurrentDomain;
-            
-            currentDomain.UnhandledException += (a, e) =>
+            AppDomain.CurrentDomain.UnhandledException += (a, e) =>
             	{
             		var ex = (Exception) e.ExceptionObject;
             		Log.Fatal("Unhandled Exception", ex);
